@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using NLog;
 using Sandbox.Game.Entities;
 using Sandbox.Game.Entities.Character;
-using Sandbox.ModAPI;
 using TebexPlus.Types;
 using TebexPlus.WebAPI;
 using Timer = System.Timers.Timer;

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using NLog;
 using NLog.Fluent;
 
-using Sandbox;
 
 using TebexPlus.TebexPlus.UI;
 using TebexPlus.WebAPI;

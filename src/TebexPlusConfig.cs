@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using Torch;
-using VRage.Sync;
 using VRage.Collections;
 using NLog;
 using Newtonsoft.Json;

@@ -10,11 +10,8 @@ using NLog;
 
 using Sandbox.Game.Entities;
 using Sandbox.Game.Entities.Character;
-using Sandbox.Game.Gui;
 using Sandbox.Game.Multiplayer;
-using Sandbox.Game.Screens.Helpers;
 
-using SpaceEngineers.Game.Entities.Blocks;
 using SpaceEngineers.ObjectBuilders.Definitions;
 
 using Torch.Commands;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
-using VRage;
 using HttpResponseMessage = System.Net.Http.HttpResponseMessage;
 using NLog;
 using Sandbox.Game.Entities;
@@ -13,8 +12,6 @@ using Sandbox.Game.World;
 using VRage.Game.Entity;
 using Newtonsoft.Json;
 using TebexPlus.Types;
-using Torch.Mod;
-using Torch.Mod.Messages;
 using VRage.Game.ModAPI;
 
 namespace TebexPlus.WebAPI

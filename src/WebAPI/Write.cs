@@ -16,7 +16,6 @@ using Newtonsoft.Json;
 using HttpResponseMessage = System.Net.Http.HttpResponseMessage;
 using System.Net.Http;
 using Torch.Managers.PatchManager;
-using Sandbox;
 using System.Timers;
 using System.Collections.Generic;
 
