@@ -64,7 +64,7 @@ namespace TebexPlus
             Instance = this;
             SetupConfig();
 
-            if (_config.Data.ApiKey is null)
+            if (string.IsNullOrEmpty(_config.Data.ApiKey))
             {
                 Log.Error("No API key set, please set one in the config file!");
             }

@@ -19,7 +19,7 @@ namespace TebexPlus.WebAPI
     public static class Query
     {
 
-        public const string API_URL = "https://torchapi.com/game-server/api/v3/";
+        public static readonly string API_URL = Environment.GetEnvironmentVariable("TEBEXPLUS_API_URL") ?? "https://torchapi.com/game-server/api/v3/";
         public static readonly Logger Log = LogManager.GetCurrentClassLogger();
 
 

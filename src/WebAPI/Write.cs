@@ -23,7 +23,7 @@ namespace TebexPlus.WebAPI
 {
     public static class Write
     {
-        public const string API_URL = "https://torchapi.com/game-server/api/v3/player/##/update";
+        public static readonly string API_URL = (Environment.GetEnvironmentVariable("TEBEXPLUS_API_URL") ?? "https://torchapi.com/game-server/api/v3/") + "player/##/update";
         public static readonly Logger Log = LogManager.GetCurrentClassLogger();
 
         
