@@ -230,8 +230,8 @@ namespace TebexPlus
         /// <summary>
         /// Returns how many times the rewards are given: 0 while on cooldown or for a used
         /// single-use perk, 1 on first claim. With accumulation it is elapsed over the cooldown,
-        /// rounded up, e.g. 25 hours since the last claim against a 12-hour cooldown gives
-        /// ceil(2.08) = 3.
+        /// rounded down, e.g. 25 hours since the last claim against a 12-hour cooldown gives
+        /// floor(2.08) = 2.
         /// </summary>
         private int CalculateAccumulations(double lastClaimTime, TimeRestriction timeRestriction, bool canAccumulate, bool isSingleUse = false)
         {
@@ -250,7 +250,7 @@ namespace TebexPlus
                 return 0;
 
             if (canAccumulate)
-                return (int)Math.Ceiling(elapsedTime / restrictionTime);
+                return (int)Math.Floor(elapsedTime / restrictionTime);
 
             return 1;
         }
@@ -269,8 +269,8 @@ namespace TebexPlus
                     if (!ShouldApplyReward(reward))
                         continue;
 
-                    // Amount is picked between MinAmount and MaxAmount.
-                    var amount = RandomGen2.Next(reward.MinAmount, reward.MaxAmount);
+                    // Amount is picked between MinAmount and MaxAmount, both included.
+                    var amount = RandomGen2.Next(reward.MinAmount, reward.MaxAmount + 1);
                     if (!Give(Context.Player.SteamUserId, reward.ItemType, reward.ItemName, amount))
                         return false;
                 }

@@ -75,10 +75,7 @@ public class UtilityCommands : CommandModule
         }
     }
 
-    /// <summary>
-    /// Note the command name reads "cahce", so admins must type it that way.
-    /// </summary>
-    [Command("cahce players rebuild", "Rebuilds the player cache")]
+    [Command("cache players rebuild", "Rebuilds the player cache")]
     [Permission(MyPromoteLevel.Admin)]
     public void CacheRebuildPlayers()
     {

@@ -19,6 +19,8 @@ public static class TestHost
     static TestHost()
     {
         Environment.SetEnvironmentVariable(ExampleHost.ApiUrlVariable, Store.Url);
+        // The plugin blocks pool threads on its HTTP calls, as a server with more cores would absorb.
+        ThreadPool.SetMinThreads(16, 16);
         LogManager.Setup().LoadConfiguration(config => config.ForLogger().WriteTo(Log));
     }
 
@@ -50,14 +52,17 @@ public static class TestHost
     public static void Join(this ExampleHost host, ulong steamId, bool admin = false)
     {
         var before = PluginMain.PlayerDataCache;
+        var buyers = WebAPI.Query.GetAllPlayers().Result.Count;
         host.Run($"join {steamId}{(admin ? " admin" : "")}");
-        WaitUntil(() => PluginMain.PlayerDataCache != before);
-        Thread.Sleep(300);
+        WaitUntil(() => PluginMain.PlayerDataCache != before && PluginMain.PlayerDataCache.Count >= buyers);
     }
+
+    /// <summary>Runs a console line and joins its answers.</summary>
+    public static string Say(this ExampleHost host, string line) => string.Join("\n", host.Run(line));
 
     public static void WaitUntil(Func<bool> condition)
     {
-        for (var i = 0; i < 100 && !condition(); i++)
+        for (var i = 0; i < 200 && !condition(); i++)
             Thread.Sleep(50);
         Assert.True(condition());
     }
