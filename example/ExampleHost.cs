@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Sandbox.Game;
 using Sandbox.Game.Entities;
 using Sandbox.Game.World;
@@ -40,6 +41,8 @@ public class ExampleHost
             Environment.SetEnvironmentVariable(ApiUrlVariable, _store.Url);
         }
 
+        // The host loads the other plugins before any patch runs.
+        Assembly.Load("QuantumHangar");
         MySession.Static = new MySession();
         Torch.Config.EnableWhitelist = enableWhitelist;
         _sessions = new TorchSessionManager(Torch);

@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using NLog;
 using Sandbox.Game;
 using Sandbox.Game.Entities;
@@ -20,12 +21,15 @@ namespace TebexPlus.Patches
     public static class MyConveyorSorterPatch
     {
         /// <summary>
-        /// Shared by every sorter, not kept per block, so each call from any sorter advances them.
-        /// With 4 active sorters the 40-call push threshold is reached after 10 rounds, and only
-        /// the sorter whose call crosses it pushes.
+        /// Kept per sorter, so each sorter pushes on its own 40th call and pulls on its own 100th.
         /// </summary>
-        private static int m_pushRequestFrameCounter = 0;
-        private static int m_pullRequestFrameCounter = 0;
+        private class FrameCounters
+        {
+            public int m_pushRequestFrameCounter = 0;
+            public int m_pullRequestFrameCounter = 0;
+        }
+
+        private static readonly ConditionalWeakTable<MyConveyorSorter, FrameCounters> Counters = new();
 
         public static readonly Logger Log = LogManager.GetCurrentClassLogger();
 
@@ -71,20 +75,21 @@ namespace TebexPlus.Patches
 
             if (PluginMain.Instance.Config.EnableConveyorSorterPatch)
             {
-                m_pushRequestFrameCounter++;
-                if (m_pushRequestFrameCounter >= 40)
+                var counters = Counters.GetOrCreateValue(__instance);
+                counters.m_pushRequestFrameCounter++;
+                if (counters.m_pushRequestFrameCounter >= 40)
                 {
-                    m_pushRequestFrameCounter = 0;
+                    counters.m_pushRequestFrameCounter = 0;
                     MyInventory inventory = __instance.GetInventory();
                     if (inventory.GetItemsCount() > 0)
                     {
                         MyGridConveyorSystem.PushAnyRequest(__instance, inventory, 10u);
                     }
                 }
-                m_pullRequestFrameCounter++;
-                if (m_pullRequestFrameCounter >= 100)
+                counters.m_pullRequestFrameCounter++;
+                if (counters.m_pullRequestFrameCounter >= 100)
                 {
-                    m_pullRequestFrameCounter = 0;
+                    counters.m_pullRequestFrameCounter = 0;
                     var inventory = __instance.GetInventory();
                     float volumeFillFactor = inventory.VolumeFillFactor;
                     // Pulls only while the inventory is below 99% volume fill.
@@ -98,7 +103,7 @@ namespace TebexPlus.Patches
                         {
                             // After a successful pull the next call pulls again, since the counter
                             // is already at the threshold.
-                            m_pullRequestFrameCounter = 100;
+                            counters.m_pullRequestFrameCounter = 100;
                         }
                     }
                 }

@@ -55,8 +55,8 @@ namespace TebexPlus.Patches
         
         /// <summary>
         /// The base count is the property's backing field, not the getter's value. The boost added
-        /// is the smallest HangarSlotBoost among the perks the player owns. For example, with perks
-        /// of 2 and 5 both owned, a base of 10 becomes 12. If the method or the backing field is
+        /// is the largest HangarSlotBoost among the perks the player owns. For example, with perks
+        /// of 2 and 5 both owned, a base of 10 becomes 15. If the method or the backing field is
         /// missing, the getter's result is left as is.
         /// </summary>
         public static void GetHangarAddonSlotAmount(object __instance, ref int __result)
@@ -98,11 +98,11 @@ namespace TebexPlus.Patches
                 return;
             }
             
-            // Sorted ascending, so the first owned perk found below is the one with the fewest
+            // Sorted descending, so the first owned perk found below is the one with the most
             // extra slots.
             List<PerkReward> applicableRewards = PluginMain.Instance.Config.PerkRewards
                 .Where(x => x.HangarSlotBoost > 0)
-                .OrderBy(x => x.HangarSlotBoost)
+                .OrderByDescending(x => x.HangarSlotBoost)
                 .ToList();
 
             if (applicableRewards.Count == 0)

@@ -42,11 +42,11 @@ namespace Sandbox.Game.Entities.Cube
             cubeGrid.Blocks.Add(this);
         }
 
-        /// <summary>The game's own update: a working drain-all sorter pushes what it holds, else pulls.</summary>
+        /// <summary>The game's own update: a drain-all sorter pushes what it holds, else pulls.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void UpdateAfterSimulation10()
         {
-            if (!DrainAll || !IsWorking)
+            if (!DrainAll)
                 return;
             if (Inventory.GetItemsCount() > 0)
                 MyGridConveyorSystem.PushAnyRequest(this, Inventory, 10u);
