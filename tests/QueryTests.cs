@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using TebexPlus.Types;
 using TebexPlus.WebAPI;
 using Xunit;
@@ -36,14 +37,14 @@ public class QueryTests
     }
 
     [Fact]
-    public void AllPlayerDataAndQueryApiAnswerFromTheStoreAndAWrongKeyGivesNothing()
+    public async Task AllPlayerDataAndQueryApiAnswerFromTheStoreAndAWrongKeyGivesNothing()
     {
         var host = TestHost.Start();
         TestHost.Store.RecordPurchase(621, 3);
 
-        Assert.Contains(Query.GetAllPlayerData().Result, p => p.SteamId == 621);
-        Assert.Equal(3, Query.QueryApi<List<ProductData>>("/query/products").Result.Count);
+        Assert.Contains(await Query.GetAllPlayerData(), p => p.SteamId == 621);
+        Assert.Equal(3, (await Query.QueryApi<List<ProductData>>("/query/products")).Count);
         host.Plugin.Config.ApiKey = "wrong-key";
-        Assert.Null(Query.QueryApi<List<ProductData>>("/query/products").Result);
+        Assert.Null(await Query.QueryApi<List<ProductData>>("/query/products"));
     }
 }

@@ -67,6 +67,9 @@ public class ForEach : Span
             var copy = new Span { DataContext = item };
             foreach (var run in Template)
             {
+                // Runs written on their own lines inside a TextBlock stand a space apart; so do the copies.
+                if (copy.Inlines.Count > 0)
+                    copy.Inlines.Add(new Run(" "));
                 var runCopy = new Run { FontWeight = run.FontWeight, FontStyle = run.FontStyle };
                 if (BindingOperations.GetBindingBase(run, Run.TextProperty) is { } binding)
                     BindingOperations.SetBinding(runCopy, Run.TextProperty, binding);
