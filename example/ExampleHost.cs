@@ -22,6 +22,7 @@ namespace Example;
 public class ExampleHost
 {
     public const string ApiUrlVariable = "TEBEXPLUS_API_URL";
+    public const string Lines = "join STEAMID [admin] | STEAMID !command | !command | inventory STEAMID | quit";
 
     /// <summary>The store stand-in this process started, unless TEBEXPLUS_API_URL names another.</summary>
     private static StoreServer _store;
@@ -99,7 +100,7 @@ public class ExampleHost
         }
         else
         {
-            answers.Add("Lines: join STEAMID [admin] | STEAMID !command | !command | inventory STEAMID | quit");
+            answers.Add("Lines: " + Lines);
         }
         return answers;
     }

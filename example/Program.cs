@@ -6,7 +6,7 @@ using NLog;
 
 LogManager.Setup().LoadConfiguration(config => config.ForLogger().WriteToConsole("${level:uppercase=true} ${logger:shortName=true}: ${message}"));
 var host = new ExampleHost("Instance", args.Length > 0);
-Console.WriteLine("Ready: join STEAMID [admin] | STEAMID !command | !command | inventory STEAMID | quit");
+Console.WriteLine("Ready: " + ExampleHost.Lines);
 
 string line;
 while ((line = Console.ReadLine()) != null)

@@ -14,16 +14,16 @@ using Newtonsoft.Json.Linq;
 
 namespace StoreStandIn
 {
-    public class StoreServer : IDisposable
+    public class StoreServer
     {
         private readonly HttpListener _listener = new HttpListener();
         private readonly JObject _store;
         private readonly Dictionary<ulong, JArray> _purchases = new Dictionary<ulong, JArray>();
         private int _lastPurchasedProductId = 1000;
 
-        public StoreServer(string storeFile = null)
+        public StoreServer()
         {
-            _store = JObject.Parse(File.ReadAllText(storeFile ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "store.json")));
+            _store = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "store.json")));
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
@@ -49,8 +49,6 @@ namespace StoreStandIn
             }
         }
 
-        public void Dispose() => _listener.Close();
-
         private async Task Serve()
         {
             while (_listener.IsListening)
@@ -60,7 +58,7 @@ namespace StoreStandIn
                 {
                     context = await _listener.GetContextAsync();
                 }
-                catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException)
+                catch (HttpListenerException)
                 {
                     return;
                 }
