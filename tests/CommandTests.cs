@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using Example;
 using Xunit;
 
@@ -50,7 +51,7 @@ public class CommandTests
     }
 
     [Fact]
-    public void PerksClaimPutsTheRewardsIntoTheInventoryAndStampsTheClaimAtTheStore()
+    public async Task PerksClaimPutsTheRewardsIntoTheInventoryAndStampsTheClaimAtTheStore()
     {
         var host = Bought(411, Starter());
         var purchase = PluginMain.PlayerDataCache[411].PurchasedProducts.Single();
@@ -59,6 +60,9 @@ public class CommandTests
         var amount = int.Parse(host.Say("inventory 411").Replace("Component/SteelPlate x ", ""));
         Assert.InRange(amount, 10, 20);
         TestHost.WaitUntil(() => WebAPI.Query.GetPlayerDataSingle(411).Result.PurchasedProducts.Single().LastClaimed == purchase.LastClaimed);
+
+        host.Plugin.Config.ApiKey = "wrong-key";
+        Assert.False(await WebAPI.Write.SendPlayerDataAsync(PluginMain.PlayerDataCache[411]));
     }
 
     [Fact]

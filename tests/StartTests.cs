@@ -1,4 +1,10 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Example;
 using Torch;
 using Xunit;
 
@@ -27,6 +33,28 @@ public class StartTests
         Assert.Contains("API Connection failed! Please notify velmetia on the Torch Discord!", TestHost.Log.Logs);
         Assert.False(PluginMain.IsApiOk);
         Assert.Empty(PluginMain.ProductDataCache);
+    }
+
+    /// <summary>The store's address is read once a process, so the example runs in a process of its own.</summary>
+    [Fact]
+    public void AnUnreachableStoreFailsTheConnectionAndTheHostStillStarts()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "tebexplus-tests", Guid.NewGuid().ToString());
+        new Persistent<TebexPlusConfig>(Path.Combine(folder, "Instance", "TebexPlusConfig.cfg"), new TebexPlusConfig { ApiKey = TestHost.Store.ApiKey }).Save();
+        var closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        closed.Stop();
+        var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "Example.dll")])
+            { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true };
+        start.Environment[ExampleHost.ApiUrlVariable] = $"http://127.0.0.1:{((IPEndPoint)closed.LocalEndpoint).Port}/";
+
+        using var example = Process.Start(start);
+        example.StandardInput.WriteLine("quit");
+        var output = example.StandardOutput.ReadToEnd();
+        example.WaitForExit();
+
+        Assert.Contains("API Connection failed! Please notify velmetia on the Torch Discord!", output);
+        Assert.Equal(0, example.ExitCode);
     }
 
     [Fact]

@@ -37,17 +37,17 @@ namespace TebexPlus.WebAPI
             {
                 using (var client = new HttpClient())
                 {
-                    // .Result blocks inside the async method; any failure other than
+                    // Awaited, so a failed request throws its own exception; any failure other than
                     // HttpRequestException or TaskCanceledException is not caught here and
                     // propagates to the caller.
-                    var response = await client.GetAsync(queryUrl).Result.Content.ReadAsStringAsync();
+                    var response = await (await client.GetAsync(queryUrl)).Content.ReadAsStringAsync();
                     if (response is null)
                     {
                         return false;
                     }
                     // Issues a second request to read the status code, so the test makes two calls
                     // to the API.
-                    var responseCode = client.GetAsync(queryUrl).Result.StatusCode;
+                    var responseCode = (await client.GetAsync(queryUrl)).StatusCode;
                     Log.Error($"Tebex API response code: {responseCode}");
                     if (responseCode != System.Net.HttpStatusCode.OK)
                     {
@@ -72,15 +72,15 @@ namespace TebexPlus.WebAPI
 
         public static Task GetPlayerDataAsync(PlayerData playerData)
         {
-            var queryUrl = API_URL + playerData.SteamId;
+            var queryUrl = API_URL + PluginMain.Instance.Config.ApiKey + "/query/player/" + playerData.SteamId;
 
-            Log.Warn("checking player data for " + playerData.SteamId + "at " + queryUrl);
+            Log.Warn("checking player data for " + playerData.SteamId + "at " + API_URL);
             Task<string> response = null;
             try
             {
                 using (var client = new HttpClient())
                 {
-                    response = client.GetAsync(queryUrl).Result.Content.ReadAsStringAsync();
+                    response = client.GetAsync(queryUrl).GetAwaiter().GetResult().Content.ReadAsStringAsync();
                     if (PluginMain.Instance.Config.DebugMode)
                         Log.Warn(response.Result ?? "");
                 }
@@ -90,8 +90,9 @@ namespace TebexPlus.WebAPI
                 Log.Warn(e.ToString());
             }
 
+            // An empty or null answer keeps the given entry, as a failed request does.
             if(response is not null)
-                playerData = JsonConvert.DeserializeObject<PlayerData>(response.Result);
+                playerData = JsonConvert.DeserializeObject<PlayerData>(response.Result) ?? playerData;
 
             // Players with no purchases are removed from the cache; only buyers stay in it.
             if (playerData.PurchasedProducts.Count > 0)
@@ -106,13 +107,13 @@ namespace TebexPlus.WebAPI
 
         public static async Task<List<PlayerData>> GetAllPlayerData()
         {
-            var queryUrl = API_URL + "player/0";
+            var queryUrl = API_URL + PluginMain.Instance.Config.ApiKey + "/query/players";
             var playerData = new List<PlayerData>();
             string response = null;
             try
             {
                 using (var client = new HttpClient())
-                    response = await client.GetAsync(queryUrl).Result.Content.ReadAsStringAsync();
+                    response = await (await client.GetAsync(queryUrl)).Content.ReadAsStringAsync();
                 if (response == null)
                     return null;
                 var playerDataList = JsonConvert.DeserializeObject<List<PlayerData>>(response);
@@ -133,7 +134,7 @@ namespace TebexPlus.WebAPI
             try
             {
                 using (var client = new HttpClient())
-                    response = await client.GetAsync(queryUrl).Result.Content.ReadAsStringAsync();
+                    response = await (await client.GetAsync(queryUrl)).Content.ReadAsStringAsync();
                 if (PluginMain.Instance.Config.DebugMode)
                 {
                     Log.Warn(response);
@@ -170,7 +171,7 @@ namespace TebexPlus.WebAPI
             try
             {
                 using (var client = new HttpClient())
-                    response = await client.GetAsync(queryUrl).Result.Content.ReadAsStringAsync();
+                    response = await (await client.GetAsync(queryUrl)).Content.ReadAsStringAsync();
                 if(PluginMain.Instance.Config.DebugMode)
                     Log.Warn(response);
                 
@@ -198,7 +199,7 @@ namespace TebexPlus.WebAPI
             try
             {
                 using (var client = new HttpClient())
-                    response = await client.GetAsync(queryUrl).Result.Content.ReadAsStringAsync();
+                    response = await (await client.GetAsync(queryUrl)).Content.ReadAsStringAsync();
                 if (response != null)
                 {
                     var player = JsonConvert.DeserializeObject<PlayerData>(response);

@@ -115,11 +115,11 @@ namespace TebexPlus.WebAPI
                     string responseContent = await response.Content.ReadAsStringAsync();
                     File.WriteAllText("response.txt", responseContent);
                 }
-                // AffectedProducts is cleared whatever the response status. A non-2xx reply still
-                // returns true.
+                // A non-2xx reply throws here and is handled as a failure below.
+                response.EnsureSuccessStatusCode();
                 data.AffectedProducts.Clear();
             }
-            catch (WebException e)
+            catch (HttpRequestException e)
             {
                 data.AffectedProducts.Clear();
                 Log.Error(e, "Error while updating player data");

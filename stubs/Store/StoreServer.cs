@@ -90,12 +90,8 @@ namespace StoreStandIn
                 if (path.Length == 3 && path[2] == "products")
                     return (200, _store["products"]);
             }
-            else if (path.Length == 2 && path[0] == "player" && path[1] == "0")
-                return (200, new JArray(_purchases.Keys.Select(Player)));
             else if (path.Length == 3 && path[0] == "player" && path[2] == "update" && request.HttpMethod == "POST" && ulong.TryParse(path[1], out steamId))
                 return Update(steamId, ReadForm(request));
-            else if (path.Length == 1 && ulong.TryParse(path[0], out steamId))
-                return (200, Player(steamId));
             return (404, new JObject { ["error"] = "Not found" });
         }
 
