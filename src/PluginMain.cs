@@ -35,8 +35,8 @@ namespace TebexPlus
         public static PluginMain Instance;
         public static List<Types.ProductData> ProductDataCache = new List<Types.ProductData>();
         /// <summary>
-        /// Null until the first cache build runs; readers such as TryGetPBMultiplierExternal and
-        /// CheckProductData assume a build has happened.
+        /// Null until the first cache build runs; readers such as CheckProductData assume a build
+        /// has happened.
         /// </summary>
         public static Dictionary<ulong,Types.PlayerData> PlayerDataCache;
         public static Types.ServerInfo ServerInfo = new Types.ServerInfo();
@@ -86,10 +86,10 @@ namespace TebexPlus
 
                 if (IsApiOk)
                 {
-                    // GetAllProducts returns null on a null response or HTTP error, which would
-                    // make the Count check below throw.
+                    // GetAllProducts returns null on a null response or HTTP error; the cache is
+                    // then left empty, and the Count check below reports that.
                     ProductDataCache = Task.Run(async () =>
-                        await Query.GetAllProducts()).Result;
+                        await Query.GetAllProducts()).Result ?? new List<Types.ProductData>();
                 }
 
                 if (ProductDataCache.Count != 0)
@@ -183,7 +183,9 @@ namespace TebexPlus
 
                 var playerData = new List<Types.PlayerData>();
                 // A new dictionary is assigned before the query, so readers see an empty cache
-                // until the rebuild finishes, and keep it empty if the query returns null.
+                // until the rebuild finishes, and keep it empty if the query returns null. The
+                // rebuild fills a dictionary of its own and publishes it whole, so it never writes
+                // to one that the join handler or the hangar patch uses on the game thread.
                 PlayerDataCache = new Dictionary<ulong, Types.PlayerData>();
                 if (IsApiOk)
                 {
@@ -191,13 +193,13 @@ namespace TebexPlus
                 }
 
                 if (playerData == null) return;
-                PlayerDataCache.Clear();
+                var playerDataCache = new Dictionary<ulong, Types.PlayerData>();
                 var idsToWhitelist = new List<ulong>();
                 foreach (var data in playerData)
                 {
                     // Duplicate Steam ids in the response keep the first record.
-                    if (PlayerDataCache.ContainsKey(data.SteamId) == false)
-                        PlayerDataCache.Add(data.SteamId, data);
+                    if (playerDataCache.ContainsKey(data.SteamId) == false)
+                        playerDataCache.Add(data.SteamId, data);
 
                     // With the whitelist disabled the loop still fills the cache but collects no
                     // ids.
@@ -212,6 +214,7 @@ namespace TebexPlus
                         
                     idsToWhitelist.Add(data.SteamId);
                 }
+                PlayerDataCache = playerDataCache;
                     
                 if(TorchBase.Instance.Config.EnableWhitelist == false)
                     return;
@@ -305,12 +308,14 @@ namespace TebexPlus
         /// </summary>
         private static void CheckProductData(IPlayer player)
         {
-            if(PlayerDataCache.ContainsKey(player.SteamId) == false)
+            // Read once, as a rebuild on another thread may replace the cache meanwhile.
+            var playerDataCache = PlayerDataCache;
+            if(playerDataCache.ContainsKey(player.SteamId) == false)
             {
-                PlayerDataCache.Add(player.SteamId, new Types.PlayerData(player.SteamId));
+                playerDataCache.Add(player.SteamId, new Types.PlayerData(player.SteamId));
             }
-            var playerData = PlayerDataCache[player.SteamId];
-            PlayerDataCache[player.SteamId] = playerData;
+            var playerData = playerDataCache[player.SteamId];
+            playerDataCache[player.SteamId] = playerData;
         }
 
         /// <summary>
@@ -321,7 +326,7 @@ namespace TebexPlus
         {
             double? valueMult = 1;
 
-            if (!PlayerDataCache.TryGetValue(steamId, out var playerData)) return valueMult;
+            if (PlayerDataCache == null || !PlayerDataCache.TryGetValue(steamId, out var playerData)) return valueMult;
 
             // Sorted ascending so the last match, the highest multiplier the player owns, is the
             // one returned. Example: owning products with 1.5 and 2 gives 2.

@@ -91,5 +91,8 @@ public class PatchTests
         Assert.Equal(15, new PlayerInfo(501, 10).MaxHangarSlots);
         Assert.Equal(10, new PlayerInfo(502, 10).MaxHangarSlots);
         Assert.Equal(10, new PlayerInfo(503, 10).MaxHangarSlots);
+
+        TestHost.Start(apiKey: "", perks: [small, large]);
+        Assert.Equal(10, new PlayerInfo(501, 10).MaxHangarSlots);
     }
 }

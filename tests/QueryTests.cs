@@ -20,6 +20,9 @@ public class QueryTests
         Assert.Equal(2, PluginMain.TryGetPBMultiplierExternal(601));
         Assert.Equal(1, PluginMain.TryGetPBMultiplierExternal(602));
         Assert.Equal(1, PluginMain.TryGetPBMultiplierExternal(603));
+
+        TestHost.Start(apiKey: "");
+        Assert.Equal(1, PluginMain.TryGetPBMultiplierExternal(601));
     }
 
     [Fact]

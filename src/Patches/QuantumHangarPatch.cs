@@ -90,8 +90,8 @@ namespace TebexPlus.Patches
             }
 
             // SteamId must be a boxed ulong, since unboxing any other type throws. A player
-            // missing from the cache keeps the base count.
-            if (!PluginMain.PlayerDataCache.TryGetValue((ulong)steamId, out PlayerData playerData))
+            // missing from the cache, or read before the first cache build, keeps the base count.
+            if (PluginMain.PlayerDataCache == null || !PluginMain.PlayerDataCache.TryGetValue((ulong)steamId, out PlayerData playerData))
             {
                 _log.Info("Returning normal hangar slots as player data is null.");
                 __result = oldMax.Value;
