@@ -111,13 +111,17 @@ namespace TebexPlus
             var perk = _lastClickedPerk;
 
             // The clone has no product, so it must be given one in the editor. Rewards is the same
-            // collection instance as the source, so item edits in the clone also change the
-            // original.
+            // collection instance as the source; the editor copies it before any row is added or
+            // removed.
             var _clonePerk = new PerkReward
             {
                 Product = null,
                 TimeRestriction = perk.TimeRestriction,
-                Rewards = perk.Rewards
+                Rewards = perk.Rewards,
+                CanAccumulate = perk.CanAccumulate,
+                SingleUse = perk.SingleUse,
+                GrantsWhitelist = perk.GrantsWhitelist,
+                HangarSlotBoost = perk.HangarSlotBoost
             };
 
             try

@@ -103,7 +103,7 @@ namespace TebexPlus.TebexPlus.UI
                     return;
                 }
 
-                if (!Enum.IsDefined(typeof(ItemType), ItemTypeComboBox.SelectedValue))
+                if (ItemTypeComboBox.SelectedValue == null || !Enum.IsDefined(typeof(ItemType), ItemTypeComboBox.SelectedValue))
                 {
                     MessageBox.Show("Please select a valid item type.", "Error", MessageBoxButton.OK,
                         MessageBoxImage.Warning);
@@ -301,7 +301,7 @@ namespace TebexPlus.TebexPlus.UI
 
         /// <summary>
         /// Builds a fresh collection holding the selected reward's entries, so adding or removing
-        /// rows does not touch the original's list. Fields not set here keep PerkReward's defaults.
+        /// rows does not touch the original's list. Every setting but the rewards is copied as is.
         /// </summary>
         public PerkReward Clone()
         {
@@ -319,6 +319,9 @@ namespace TebexPlus.TebexPlus.UI
                 TimeRestriction = SelectedPerkReward.TimeRestriction,
                 Rewards = rewards,
                 CanAccumulate = SelectedPerkReward.CanAccumulate,
+                SingleUse = SelectedPerkReward.SingleUse,
+                GrantsWhitelist = SelectedPerkReward.GrantsWhitelist,
+                HangarSlotBoost = SelectedPerkReward.HangarSlotBoost,
             };
         }
     }
