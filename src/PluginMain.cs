@@ -136,7 +136,7 @@ namespace TebexPlus
         private void SessionChanged(ITorchSession session, TorchSessionState state)
         {
             // Fetched before the switch; only the Loaded branch uses it.
-            var multibaseServer = Torch.CurrentSession.Managers.GetManager<IMultiplayerManagerServer>();
+            var multiplayerManager = Torch.CurrentSession.Managers.GetManager<IMultiplayerManagerServer>();
             switch (state)
             {
                 case TorchSessionState.Loading:
@@ -146,8 +146,8 @@ namespace TebexPlus
                     // CheckProductData is attached before BuildPlayerCache, so a joining player
                     // gets a placeholder entry right away while the full rebuild runs on a worker
                     // task.
-                    multibaseServer.PlayerJoined += CheckProductData;
-                    multibaseServer.PlayerJoined += BuildPlayerCache;
+                    multiplayerManager.PlayerJoined += CheckProductData;
+                    multiplayerManager.PlayerJoined += BuildPlayerCache;
                     PlayerCacheTimer.AutoReset = true;
                     PlayerCacheTimer.Start();
                     MyEntities.OnEntityAdd += MyEntities_OnEntityAdd;

@@ -50,11 +50,11 @@ namespace TebexPlus
             set => SetValue(ref _perkRewards, value);
         }
         
-        private bool _enableJumpInhibitor = false;
+        private bool _jumpdriveInhibitor = false;
         public bool JumpdriveInhibitor
         {
-            get => _enableJumpInhibitor;
-            set => SetValue(ref _enableJumpInhibitor, value);
+            get => _jumpdriveInhibitor;
+            set => SetValue(ref _jumpdriveInhibitor, value);
         }
     }
 }

@@ -113,7 +113,7 @@ namespace TebexPlus
             // The clone has no product, so it must be given one in the editor. Rewards is the same
             // collection instance as the source; the editor copies it before any row is added or
             // removed.
-            var _clonePerk = new PerkReward
+            var clonePerk = new PerkReward
             {
                 Product = null,
                 TimeRestriction = perk.TimeRestriction,
@@ -127,7 +127,7 @@ namespace TebexPlus
             try
             {
                 var window = new RewardEditingWindow(null);
-                window = new RewardEditingWindow(_clonePerk)
+                window = new RewardEditingWindow(clonePerk)
                 {
                     ShowInTaskbar = true,
                     Topmost = true

@@ -47,7 +47,7 @@ namespace TebexPlus
 
         [Command("perks list", "Lists all available perks")]
         [Permission(MyPromoteLevel.None)]
-        public void PerksListV3(ulong steamId = 0)
+        public void PerksList(ulong steamId = 0)
         {
             Log.Info("Checking for perks");
             try
@@ -76,13 +76,13 @@ namespace TebexPlus
             }
             catch (Exception ex)
             {
-                Log.Error($"Error in PerksListV2: {ex}");
+                Log.Error($"Error in PerksList: {ex}");
                 Context.Respond($"An error occurred. Debug mode: {PluginMain.Instance.Config.DebugMode}");
             }
         }
         [Command("perks claim", "Perks for the elite!")]
         [Permission(MyPromoteLevel.None)]
-        public void PerksV3(string packageName = "", ulong steamId = 0)
+        public void PerksClaim(string packageName = "", ulong steamId = 0)
         {
             if (!ValidateInitialConditions()) return;
             
@@ -499,7 +499,7 @@ namespace TebexPlus
         }
         
         /// <summary>
-        /// Steam ids with a claim in progress; see the check in PerksV3.
+        /// Steam ids with a claim in progress; see the check in PerksClaim.
         /// </summary>
         private readonly List<ulong> _tempClaimingCache = new List<ulong>();
     }

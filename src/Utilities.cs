@@ -10,12 +10,12 @@ using VRage.Game.ModAPI;
 namespace TebexPlus;
 public static class Utilities
 {
-    public static MethodInfo FindOverLoadMethod(MethodInfo[] methodInfo, string name, int parameterLenth)
+    public static MethodInfo FindOverloadMethod(MethodInfo[] methodInfo, string name, int parameterLength)
     {
         MethodInfo targetMethod = null;
 
         foreach (var method in methodInfo)
-            if (method.GetParameters().Length == parameterLenth && method.Name == name)
+            if (method.GetParameters().Length == parameterLength && method.Name == name)
             {
                 targetMethod = method;
                 break;

@@ -37,12 +37,12 @@ namespace TebexPlus.Patches
         {
             try
             {
-                var init = Utilities.FindOverLoadMethod(typeof(MyConveyorSorter).GetMethods(BindingFlags.Public | BindingFlags.Instance), "Init", 2);
+                var init = Utilities.FindOverloadMethod(typeof(MyConveyorSorter).GetMethods(BindingFlags.Public | BindingFlags.Instance), "Init", 2);
                 Log.Warn("Patching "+init.DeclaringType?.FullName+"."+init.Name);
                 // On any lookup failure the error is logged and sorters run unpatched.
                 ctx.GetPattern(init).Prefixes.Add(typeof(MyConveyorSorterPatch).GetMethod(nameof(PrefixInit), BindingFlags.Static | BindingFlags.Public));
             
-                var update10 = Utilities.FindOverLoadMethod(typeof(MyConveyorSorter).GetMethods(BindingFlags.Public | BindingFlags.Instance), "UpdateAfterSimulation10", 0);
+                var update10 = Utilities.FindOverloadMethod(typeof(MyConveyorSorter).GetMethods(BindingFlags.Public | BindingFlags.Instance), "UpdateAfterSimulation10", 0);
                 Log.Warn("Patching "+update10.DeclaringType?.FullName+"."+update10.Name);
                 ctx.GetPattern(update10).Prefixes.Add(typeof(MyConveyorSorterPatch).GetMethod(nameof(UpdateAfterSimulation10Patch), BindingFlags.Static | BindingFlags.Public));
                 

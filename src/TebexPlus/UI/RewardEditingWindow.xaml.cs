@@ -154,9 +154,9 @@ namespace TebexPlus.TebexPlus.UI
                 _rewards.Add(reward);
                 RewardsDataGrid.Items.Refresh();
             }
-            catch (Exception r)
+            catch (Exception ex)
             {
-                Log.Error(r.ToString());
+                Log.Error(ex.ToString());
             }
         }
 
