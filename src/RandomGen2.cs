@@ -36,9 +36,6 @@ public static class RandomGen2
         return inst.Next(min, max);
     }
 
-
-    #region singleton
-
     public static double NextDouble()
     {
         var inst = _local;
@@ -55,6 +52,4 @@ public static class RandomGen2
 
         return inst.NextDouble();
     }
-
-    #endregion singleton
 }
