@@ -46,8 +46,6 @@ namespace TebexPlus
         /// </summary>
         public Timer PlayerCacheTimer = new Timer(300000);
 
-        private bool _lastBoolState = false;
-
         // private variables
         private TebexPlusControl _control;
 
@@ -314,8 +312,6 @@ namespace TebexPlus
             {
                 playerDataCache.Add(player.SteamId, new Types.PlayerData(player.SteamId));
             }
-            var playerData = playerDataCache[player.SteamId];
-            playerDataCache[player.SteamId] = playerData;
         }
 
         /// <summary>
@@ -331,13 +327,11 @@ namespace TebexPlus
             // Sorted ascending so the last match, the highest multiplier the player owns, is the
             // one returned. Example: owning products with 1.5 and 2 gives 2.
             List<Types.ProductData> list = ProductDataCache.Where(x => x.ProgrammableBlockMultiplier > 1)
-                .OrderBy(x => x.ProgrammableBlockMultiplier).ToList<Types.ProductData>();
-            foreach (var productData2 in list)
+                .OrderBy(x => x.ProgrammableBlockMultiplier).ToList();
+            foreach (var productData in list)
             {
-                var productData = productData2;
                 if (!playerData.CheckPlayerForProductsQuick(new List<int> { productData.ProductId })) continue;
-                var productBlockMultiplier = productData.ProgrammableBlockMultiplier;
-                valueMult = productBlockMultiplier;
+                valueMult = productData.ProgrammableBlockMultiplier;
             }
 
             return valueMult;

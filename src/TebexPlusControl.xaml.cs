@@ -126,8 +126,7 @@ namespace TebexPlus
 
             try
             {
-                var window = new RewardEditingWindow(null);
-                window = new RewardEditingWindow(clonePerk)
+                var window = new RewardEditingWindow(clonePerk)
                 {
                     ShowInTaskbar = true,
                     Topmost = true

@@ -29,13 +29,13 @@ public static class Utilities
         var players = MySession.Static.Players;
         var identityId = players.TryGetIdentityId(steamId, serialId);
         if (identityId == 0L)
-            return (MyPlayer) null;
+            return null;
         MyPlayer.PlayerId pid;
 
         if (!players.TryGetPlayerId(identityId, out pid))
-            return (MyPlayer) null;
+            return null;
         MyPlayer player;
-        return players.TryGetPlayerById(pid, out player) ? player : (MyPlayer) null;
+        return players.TryGetPlayerById(pid, out player) ? player : null;
     }
     
     /// <summary>

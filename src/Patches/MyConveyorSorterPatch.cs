@@ -91,7 +91,6 @@ namespace TebexPlus.Patches
                 {
                     counters.m_pullRequestFrameCounter = 0;
                     var inventory = __instance.GetInventory();
-                    float volumeFillFactor = inventory.VolumeFillFactor;
                     // Pulls only while the inventory is below 99% volume fill.
                     if (inventory.VolumeFillFactor < 0.99f)
                     {

@@ -69,9 +69,8 @@ namespace TebexPlus.Patches
                 return;
             }
 
-            var result = getHangarMethod.Invoke(__instance, new object[] {});
+            getHangarMethod.Invoke(__instance, new object[] {});
             var steamId = _playerInfo.GetProperty("SteamId").GetValue(__instance);
-            int maxHangarSlots = 0;
 
             int? oldMax = null;
             // Reading the backing field directly avoids calling the patched getter again from

@@ -116,8 +116,7 @@ namespace TebexPlus.WebAPI
                     response = await (await client.GetAsync(queryUrl)).Content.ReadAsStringAsync();
                 if (response == null)
                     return null;
-                var playerDataList = JsonConvert.DeserializeObject<List<PlayerData>>(response);
-                return playerDataList;
+                return JsonConvert.DeserializeObject<List<PlayerData>>(response);
             }
             catch (HttpRequestException e)
             {
@@ -149,8 +148,7 @@ namespace TebexPlus.WebAPI
                         MissingMemberHandling = MissingMemberHandling.Ignore,
                         DefaultValueHandling = DefaultValueHandling.Include
                     };
-                    var playerDataList = JsonConvert.DeserializeObject<List<ProductData>>(response,settings);
-                    return playerDataList;
+                    return JsonConvert.DeserializeObject<List<ProductData>>(response,settings);
                 }
 
                 Log.Error("response was null from product query");
@@ -177,8 +175,7 @@ namespace TebexPlus.WebAPI
                 
                 if (response != null)
                 {
-                    var playerDataList = JsonConvert.DeserializeObject<List<PlayerData>>(response);
-                    return playerDataList;
+                    return JsonConvert.DeserializeObject<List<PlayerData>>(response);
                 }
 
                 Log.Error("response was null from product query");
@@ -202,8 +199,7 @@ namespace TebexPlus.WebAPI
                     response = await (await client.GetAsync(queryUrl)).Content.ReadAsStringAsync();
                 if (response != null)
                 {
-                    var player = JsonConvert.DeserializeObject<PlayerData>(response);
-                    return player;
+                    return JsonConvert.DeserializeObject<PlayerData>(response);
                 }
 
                 return null;
